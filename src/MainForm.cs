@@ -85,6 +85,13 @@ namespace VirtualKeyTest
 
         private void startButton_Click(object sender, EventArgs e)
         {
+            // Start is disabled at once, so a second click before Running is applied opens no
+            // second device; StartReceiving sets the status either way.
+            if (this.deviceComboListControl.SelectedValue is DeviceDescription)
+            {
+                this.startButton.Enabled = false;
+            }
+
             // Creating and disposing the device runs off the UI thread. IsBackground lets the
             // process exit without waiting for this thread.
             Thread thread = new Thread(this.StartReceiving) { IsBackground = true };
@@ -172,6 +179,13 @@ namespace VirtualKeyTest
 
         private void deviceManager_ReceiveVirtualKey(ReportVirtualKeyData obj)
         {
+            // Reports arrive on the device's thread; the buttons are changed on the UI thread.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new Action<ReportVirtualKeyData>(this.deviceManager_ReceiveVirtualKey), obj);
+                return;
+            }
+
             // KeyStatus 0 shows the key as released (Standard style), and any other value shows it
             // as pressed (Flat). KeyValue is used directly as the button index, so it must be
             // below ColumnCount * RowCount.
@@ -194,6 +208,12 @@ namespace VirtualKeyTest
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            // A device still receiving when the form closes is let go, as StopReceiving does.
+            if (disposing && (this.deviceManager != null))
+            {
+                this.deviceManager.ReceiveVirtualKey -= this.deviceManager_ReceiveVirtualKey;
+                this.deviceManager.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -141,6 +141,9 @@ namespace VirtualKeyTest.Tests
             Assert.False(this.DeviceList.Enabled || this.Named("startButton").Enabled);
 
             this.Append("9 1");
+            // The report reaches the button only through the UI thread's messages.
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(FlatStyle.Standard, this.KeyButton(9).FlatStyle);
             this.Pump(() => this.KeyButton(9).FlatStyle == FlatStyle.Flat);
             Assert.Equal(FlatStyle.Flat, this.KeyButton(9).FlatStyle);
             this.Append("9 0");
