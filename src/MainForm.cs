@@ -11,7 +11,7 @@ namespace VirtualKeyTest
 {
     public class MainForm : BaseForm
     {
-        private Button[] control;
+        private Button[] keyButtons;
         private DeviceManager deviceManager;
 
         public MainForm()
@@ -21,7 +21,7 @@ namespace VirtualKeyTest
             // One button per table cell, stored at index row * ColumnCount + column. This index
             // matches both the number shown on the button and the KeyValue used to find it. For
             // example, with 4 columns, row 2, column 1 is button 9.
-            this.control = new Button[this.mainTableLayoutPanel.ColumnCount * this.mainTableLayoutPanel.RowCount];
+            this.keyButtons = new Button[this.mainTableLayoutPanel.ColumnCount * this.mainTableLayoutPanel.RowCount];
 
             for (int i = 0; i < this.mainTableLayoutPanel.RowCount; ++i)
             {
@@ -35,7 +35,7 @@ namespace VirtualKeyTest
                     button.Text = string.Format("{0}", i * this.mainTableLayoutPanel.ColumnCount + j);
                     this.mainTableLayoutPanel.Controls.Add(button, j, i);
 
-                    this.control[i * this.mainTableLayoutPanel.ColumnCount + j] = button;
+                    this.keyButtons[i * this.mainTableLayoutPanel.ColumnCount + j] = button;
                 }
             }
         }
@@ -191,11 +191,11 @@ namespace VirtualKeyTest
             // below ColumnCount * RowCount.
             if (obj.KeyStatus == 0)
             {
-                this.control[(int)obj.KeyValue].FlatStyle = FlatStyle.Standard;
+                this.keyButtons[(int)obj.KeyValue].FlatStyle = FlatStyle.Standard;
             }
             else
             {
-                this.control[(int)obj.KeyValue].FlatStyle = FlatStyle.Flat;
+                this.keyButtons[(int)obj.KeyValue].FlatStyle = FlatStyle.Flat;
             }
         }
 
